@@ -101,8 +101,7 @@ namespace POPsServiceClient
 
     public class FirebaseManager
     {
-        private readonly string url;
-        private readonly string secret;
+        private readonly string url, secret;
         private readonly HttpClient http;
         private readonly CommandsReceiver receiver;
         private readonly ConcurrentDictionary<string, CancellationTokenSource> listeners = new ConcurrentDictionary<string, CancellationTokenSource>();

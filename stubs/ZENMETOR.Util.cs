@@ -32,7 +32,7 @@ namespace ZENMETOR.Util
         public static void writeerrlog(string log) =>
             File.AppendAllText(BesideProgram("errlog.txt"), $"{DateTime.Now:s}\t{log}\n");
 
-        internal static string BesideProgram(string file) => Path.Combine(Path.GetDirectoryName(typeof(clsUtil).Assembly.Location), file);
+        internal static string BesideProgram(string file) => Path.Combine(Path.GetDirectoryName(new Uri(typeof(clsUtil).Assembly.CodeBase).LocalPath), file);
     }
 
     public static class clsConfig
