@@ -31,7 +31,7 @@ namespace POPsService
         /// Set by the connection loops while they run; the address-change handler reads them to
         /// avoid starting a second loop, hence volatile.
         /// </summary>
-        private volatile bool firebasetaskRun;
+        private volatile bool firebaseTaskRun;
         private volatile bool socketTaskRun;
         private IContainer components;
 
@@ -84,7 +84,7 @@ namespace POPsService
             // time.
             if (socketManager != null)
             {
-                socketManager.SutdownListener();
+                socketManager.ShutdownListener();
             }
             socketManager = new SocketManager(TimeSpan.FromSeconds(30), commandsReceiver);
             Task.Run(async () =>
@@ -114,7 +114,7 @@ namespace POPsService
             firebaseManager = new FirebaseManager(firebaseUrl, firebaseSecret, TimeSpan.FromSeconds(30), commandsReceiver);
             Task.Run(async () =>
             {
-                this.firebasetaskRun = true;
+                this.firebaseTaskRun = true;
                 bool failed = false;
                 // The whole sequence (clear, mark connected, subscribe) is retried every 5 seconds
                 // until one full pass succeeds.
@@ -133,35 +133,35 @@ namespace POPsService
                         await Task.Delay(TimeSpan.FromSeconds(5));
                     }
                 } while (failed);
-                this.firebasetaskRun = false;
+                this.firebaseTaskRun = false;
             });
         }
 
         protected override void OnStop()
         {
-            this.Disconnnect();
+            this.Disconnect();
             base.OnStop();
         }
 
         protected override void OnShutdown()
         {
-            this.Disconnnect();
+            this.Disconnect();
             base.OnShutdown();
         }
 
-        private void SystemEvents_SessionEnded(object sender, Microsoft.Win32.SessionEndedEventArgs e) => this.Disconnnect();
+        private void SystemEvents_SessionEnded(object sender, Microsoft.Win32.SessionEndedEventArgs e) => this.Disconnect();
 
         /// <summary>
         /// Fire-and-forget: OnStop and OnShutdown do not wait for the offline flag to be written.
         /// </summary>
-        private void Disconnnect() => Task.Run(async () =>
+        private void Disconnect() => Task.Run(async () =>
         {
             try
             {
                 // With no registration there is no user key, so neither listener is touched.
                 if (GetUsername() != null)
                 {
-                    this.socketManager?.SutdownListener();
+                    this.socketManager?.ShutdownListener();
                     // If firebaseManager is null the awaited expression is null and throws; the
                     // empty catch swallows it.
                     await this.firebaseManager?.SetConnectedUser(GetUsername(), false);
@@ -220,7 +220,7 @@ namespace POPsService
                 {
                     InitSocket();
                 }
-                if (!this.firebasetaskRun)
+                if (!this.firebaseTaskRun)
                 {
                     InitFirebase();
                 }

@@ -75,7 +75,7 @@ namespace POPsServiceClient
             });
         }
 
-        public void SutdownListener()
+        public void ShutdownListener()
         {
             listener?.Stop();
             IsListening = false;

@@ -57,7 +57,7 @@ namespace POPsService.Tests
             second.StartReceiving();
             Assert.False(second.IsListening);
 
-            socket.SutdownListener();
+            socket.ShutdownListener();
             Assert.False(socket.IsListening);
             Assert.Throws<SocketException>(() => new TcpClient("127.0.0.1", SocketManager.Port));
         }
