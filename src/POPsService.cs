@@ -39,7 +39,7 @@ namespace POPsService
         {
             InitializeComponent();
             // A static event holds a reference to this instance for the life of the process.
-            Microsoft.Win32.SystemEvents.SessionEnded += SystemEvents_SessionEnded;
+            SystemEvents.SessionEnded += SystemEvents_SessionEnded;
         }
 
         public void OnDebug()
@@ -55,8 +55,8 @@ namespace POPsService
             {
                 try
                 {
-                    ZENMETOR.Util.clsUtil.SetDomainCulture();
-                    ZENMETOR.Util.clsUtil.setempno("100000");
+                    clsUtil.SetDomainCulture();
+                    clsUtil.setempno("100000");
 
                     Initializer.Init(new Initializer.ApiConfig { DpTimeout = 300}, false, new OrdCommon(), null);
                     POPsMiddleEast_Certify.Helper.ActiviationHelper.Init(clsConfig.GetPostype(), s => clsDBProcess.DBSelect(s, true), n => clsDBProcess.DBExec(n, true));
@@ -149,7 +149,7 @@ namespace POPsService
             base.OnShutdown();
         }
 
-        private void SystemEvents_SessionEnded(object sender, Microsoft.Win32.SessionEndedEventArgs e) => this.Disconnect();
+        private void SystemEvents_SessionEnded(object sender, SessionEndedEventArgs e) => this.Disconnect();
 
         /// <summary>
         /// Fire-and-forget: OnStop and OnShutdown do not wait for the offline flag to be written.
