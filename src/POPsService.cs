@@ -172,7 +172,7 @@ namespace POPsService
 
         public static void WriteLog(string log)
         {
-            clsUtil.writeerrlog($@"[POPs Service]{"\t"}{log}");
+            clsUtil.writeerrlog($"[POPs Service]\t{log}");
         }
 
         /// <summary>
@@ -203,7 +203,7 @@ namespace POPsService
             if (m_oNotifyAddrChange == null)
             {
                 m_oNotifyAddrChange = new CNotifyAddrChange();
-                m_oNotifyAddrChange.AddrChangedEvent += new EventHandler<EventArgs>(OnAddrChangedEvent);
+                m_oNotifyAddrChange.AddrChangedEvent += OnAddrChangedEvent;
             }
             else
             {
